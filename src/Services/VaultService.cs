@@ -9,6 +9,23 @@ using NotDefteri.Models;
 
 namespace NotDefteri.Services
 {
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    internal struct WIN32_FIND_DATA
+    {
+        public int dwFileAttributes;
+        public System.Runtime.InteropServices.ComTypes.FILETIME ftCreationTime;
+        public System.Runtime.InteropServices.ComTypes.FILETIME ftLastAccessTime;
+        public System.Runtime.InteropServices.ComTypes.FILETIME ftLastWriteTime;
+        public int nFileSizeHigh;
+        public int nFileSizeLow;
+        public int dwReserved0;
+        public int dwReserved1;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+        public string cFileName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)]
+        public string cAlternateFileName;
+    }
+
     public class VaultService
     {
         private const string HistoryDirectoryName = ".history";
@@ -23,23 +40,6 @@ namespace NotDefteri.Services
         private static readonly string[] LegacyTopicContentNoteNames = new[] { "Genel Not", "Overview", "Umumi Qeyd" };
         private readonly MarkdownService _markdownService;
         private static readonly IntPtr InvalidFindHandle = new IntPtr(-1);
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct WIN32_FIND_DATA
-        {
-            public int dwFileAttributes;
-            public System.Runtime.InteropServices.ComTypes.FILETIME ftCreationTime;
-            public System.Runtime.InteropServices.ComTypes.FILETIME ftLastAccessTime;
-            public System.Runtime.InteropServices.ComTypes.FILETIME ftLastWriteTime;
-            public int nFileSizeHigh;
-            public int nFileSizeLow;
-            public int dwReserved0;
-            public int dwReserved1;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
-            public string cFileName;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)]
-            public string cAlternateFileName;
-        }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr FindFirstFile(string lpFileName, out WIN32_FIND_DATA lpFindFileData);
@@ -786,11 +786,9 @@ namespace NotDefteri.Services
                 && IsTraversableDirectory(childFolderPath)
                 && visitedDirectories.Add(NormalizePathKey(childFolderPath)))
             {
-                // A .history folder nested inside a child-note folder is kept out of the tree.
-                // Only the exact lower-case name is matched.
-                childItems.AddRange(SafeGetDirectories(childFolderPath)
-                    .Where(dir => Path.GetFileName(dir) != HistoryDirectoryName)
-                    .OrderBy(dir => dir)
+                // The child-note folder's own folders are filtered as at any level: a .history
+                // folder is kept out, and a child note's companion folder shows under that note.
+                childItems.AddRange(GetVisibleDirectories(childFolderPath)
                     .Select(dir => BuildDirectory(dir, visitedDirectories, depth + 1)));
                 childItems.AddRange(SafeGetFiles(childFolderPath, "*.md")
                     .Where(IsTreeVisibleNote)
