@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using NotDefteri.Controls;
 using NotDefteri.Models;
 using NotDefteri.Services;
 
@@ -193,7 +194,7 @@ namespace NotDefteri
                 return;
             }
 
-            if (_workspaceViewMode == WorkspaceViewMode.Notes)
+            if (_workspaceViewMode == WorkspaceViewMode.Note)
             {
                 NewTitleButtonTextBlock.Text = _localizationService.CurrentLanguageCode switch
                 {
@@ -213,7 +214,7 @@ namespace NotDefteri
         {
             // Rename and delete are shown only in notes view with an open note; restore is shown
             // only in trash view with a selected entry.
-            var showEditorActions = _workspaceViewMode == WorkspaceViewMode.Notes && !string.IsNullOrWhiteSpace(_currentNotePath);
+            var showEditorActions = _workspaceViewMode == WorkspaceViewMode.Note && !string.IsNullOrWhiteSpace(_currentNotePath);
             if (RenameCurrentItemButton != null)
             {
                 RenameCurrentItemButton.Visibility = showEditorActions ? Visibility.Visible : Visibility.Collapsed;
@@ -742,6 +743,160 @@ namespace NotDefteri
                 RelativeTransform = sourceBrush.RelativeTransform?.CloneCurrentValue() ?? Transform.Identity
             };
             this.Resources["WeeklyPlannerLinesBrush"] = brush;
+        }
+
+        /// <summary>
+        /// The planner's day sections are named in Turkish in the "Haftalık Plan" template, in
+        /// the tab order below, whatever the interface language.
+        /// </summary>
+        private static readonly string[] WeeklyPlannerDayNames = { "Pazartesi", "Salı", "Çarşamba", "Perşembe", "Cuma", "Cumartesi", "Pazar" };
+
+        private TabItem[] GetWeeklyPlannerDayTabs()
+        {
+            return new[] { MondayTabItem, TuesdayTabItem, WednesdayTabItem, ThursdayTabItem, FridayTabItem, SaturdayTabItem, SundayTabItem };
+        }
+
+        private static DateTime GetCurrentWeekStart(DateTime date)
+        {
+            // DayOfWeek counts from Sunday; shifting by six makes Monday 0 and Sunday 6.
+            return date.Date.AddDays(-(((int)date.DayOfWeek + 6) % 7));
+        }
+
+        private void InitializeWeeklyPlannerEditors()
+        {
+            foreach (var tab in GetWeeklyPlannerDayTabs())
+            {
+                var editor = new FormattedNoteEditor
+                {
+                    FontSize = MapWeeklyPlannerFontDisplaySizeToActual(WeeklyPlannerDefaultFontSize),
+                    FontFamily = new FontFamily("Georgia"),
+                    BorderThickness = new Thickness(0),
+                    Padding = new Thickness(16, 8, 16, 8)
+                };
+                // The lined paper follows the theme, as ApplyTheme replaces this resource.
+                editor.SetResourceReference(Control.BackgroundProperty, "WeeklyPlannerLinesBrush");
+                editor.SetResourceReference(Control.ForegroundProperty, "WeeklyPlannerPremiumInkBrush");
+                tab.Content = editor;
+            }
+        }
+
+        private FormattedNoteEditor GetCurrentWeeklyPlannerEditor()
+        {
+            var tab = WeeklyPlannerTabControl.SelectedItem as TabItem ?? MondayTabItem;
+            return (FormattedNoteEditor)tab.Content;
+        }
+
+        /// <summary>
+        /// The body of a "## day" section: the lines after its heading up to the next heading.
+        /// Returns false when the plan has no such section.
+        /// </summary>
+        private static bool FindWeeklyPlannerSection(List<string> lines, string dayName, out int bodyStart, out int bodyEnd)
+        {
+            var headingIndex = lines.FindIndex(line => line.Trim() == "## " + dayName);
+            bodyStart = headingIndex + 1;
+            bodyEnd = bodyStart;
+            while (headingIndex >= 0 && bodyEnd < lines.Count && !lines[bodyEnd].StartsWith("# ") && !lines[bodyEnd].StartsWith("## "))
+            {
+                bodyEnd++;
+            }
+
+            return headingIndex >= 0;
+        }
+
+        private void OpenWeeklyPlanner(string notePath)
+        {
+            var lines = File.ReadAllText(notePath).Replace("\r\n", "\n").Split('\n').ToList();
+            var tabs = GetWeeklyPlannerDayTabs();
+            for (var index = 0; index < tabs.Length; index++)
+            {
+                var body = FindWeeklyPlannerSection(lines, WeeklyPlannerDayNames[index], out var bodyStart, out var bodyEnd)
+                    ? string.Join("\n", lines.GetRange(bodyStart, bodyEnd - bodyStart)).Trim('\n')
+                    : string.Empty;
+                ((FormattedNoteEditor)tabs[index].Content).LoadMarkup(body);
+            }
+
+            // The week comes from the "Haftalık Plan yyyy-MM-dd" name; a plan named otherwise
+            // (found by its tag) is shown as this week's.
+            var name = Path.GetFileNameWithoutExtension(notePath);
+            _currentWeeklyPlanWeekStart = name.Length >= 10 && DateTime.TryParseExact(
+                name.Substring(name.Length - 10), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var weekStart)
+                ? weekStart
+                : GetCurrentWeekStart(DateTime.Today);
+            _currentWeeklyPlanPath = notePath;
+            UpdateWeeklyPlannerWeekLabel();
+            // The preview is a native browser window that would be drawn over the overlay.
+            PreviewBrowser.Visibility = Visibility.Hidden;
+            WeeklyPlannerOverlay.Visibility = Visibility.Visible;
+            SaveSession();
+        }
+
+        private void OpenCurrentWeeklyPlanner()
+        {
+            var planName = "Haftalık Plan " + GetCurrentWeekStart(DateTime.Today).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            var planPath = Path.Combine(_vaultService.RootPath, planName + ".md");
+            if (!File.Exists(planPath))
+            {
+                planPath = _vaultService.CreateNote(
+                    _vaultService.RootPath,
+                    planName,
+                    _vaultService.GetTemplates().First(template => template.Name == "Haftalık Plan"));
+            }
+
+            OpenWeeklyPlanner(planPath);
+        }
+
+        private void WeeklyPlanButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenCurrentWeeklyPlanner();
+        }
+
+        /// <summary>
+        /// Each day's editor replaces the body of its "## day" section; the other sections stay
+        /// as they are, and a missing day section is added at the end.
+        /// </summary>
+        private void SaveWeeklyPlanner()
+        {
+            var content = File.Exists(_currentWeeklyPlanPath) ? File.ReadAllText(_currentWeeklyPlanPath) : string.Empty;
+            var lines = content.Replace("\r\n", "\n").Split('\n').ToList();
+            var tabs = GetWeeklyPlannerDayTabs();
+            for (var index = 0; index < tabs.Length; index++)
+            {
+                var body = ((FormattedNoteEditor)tabs[index].Content).MarkupText.Replace("\r\n", "\n").Split('\n').ToList();
+                body.Add(string.Empty);
+                if (FindWeeklyPlannerSection(lines, WeeklyPlannerDayNames[index], out var bodyStart, out var bodyEnd))
+                {
+                    lines.RemoveRange(bodyStart, bodyEnd - bodyStart);
+                    lines.InsertRange(bodyStart, body);
+                }
+                else
+                {
+                    lines.Add("## " + WeeklyPlannerDayNames[index]);
+                    lines.AddRange(body);
+                }
+            }
+
+            _vaultService.SaveNote(_currentWeeklyPlanPath, string.Join("\n", lines));
+            StatusTextBlock.Text = T("WeeklyPlanSaved");
+        }
+
+        private void SaveWeeklyPlannerButton_Click(object sender, RoutedEventArgs e)
+        {
+            SaveWeeklyPlanner();
+        }
+
+        private void CloseWeeklyPlannerButton_Click(object sender, RoutedEventArgs e)
+        {
+            SaveWeeklyPlanner();
+            WeeklyPlannerOverlay.Visibility = Visibility.Collapsed;
+            PreviewBrowser.Visibility = Visibility.Visible;
+            SaveSession();
+        }
+
+        private void WeeklyPlannerStylesButton_Click(object sender, RoutedEventArgs e)
+        {
+            WeeklyPlannerFontStylesCard.Visibility = WeeklyPlannerFontStylesCard.Visibility == Visibility.Visible
+                ? Visibility.Collapsed
+                : Visibility.Visible;
         }
     }
 }

@@ -777,5 +777,385 @@ namespace NotDefteri
                 _isRefreshingLiveView = false;
             }
         }
+
+        private void SaveSession()
+        {
+            // The font, preview, focus and speech settings are written into _session where they
+            // change. The open note or plan is taken only after startup: until then the loaded
+            // session is written back as it was, so the note to reopen is not lost.
+            if (!_isInitializing)
+            {
+                _session.CurrentNotePath = WeeklyPlannerOverlay.Visibility == Visibility.Visible
+                    ? _currentWeeklyPlanPath
+                    : _currentNotePath;
+            }
+
+            // A vault path chosen in settings waits in _configuredVaultRootPath for the next launch.
+            if (!string.IsNullOrWhiteSpace(_configuredVaultRootPath))
+            {
+                _session.VaultRootPath = _configuredVaultRootPath;
+            }
+
+            SessionStorage.Save(_session);
+        }
+
+        private bool SaveCurrentNote(bool silent)
+        {
+            if (string.IsNullOrWhiteSpace(_currentNotePath))
+            {
+                StatusTextBlock.Text = T("SaveNoteFirst");
+                return false;
+            }
+
+            // A note without edits is not written again, so leaving it keeps its file and date.
+            try
+            {
+                if (_isDirty)
+                {
+                    _vaultService.SaveNote(_currentNotePath, GetEditorMarkupText());
+                }
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                // A silent save reports a failure in the status line only.
+                StatusTextBlock.Text = ex.Message;
+                if (!silent)
+                {
+                    MessageBox.Show(ex.Message, T("WindowTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+
+                return false;
+            }
+
+            _isDirty = false;
+            AutosaveStop();
+            // A changed save adds a history snapshot, so the version list is read again.
+            VersionHistoryListBox.ItemsSource = _vaultService.GetVersions(_currentNotePath);
+            StatusTextBlock.Text = T("Saved");
+            UpdateWindowTitle();
+            return true;
+        }
+
+        private void AutosaveStop()
+        {
+            _autosaveTimer?.Stop();
+        }
+
+        private void AutosaveTimer_Tick(object? sender, EventArgs e)
+        {
+            AutosaveStop();
+            if (_isDirty && SaveCurrentNote(true))
+            {
+                StatusTextBlock.Text = T("Autosaved");
+            }
+        }
+
+        private void LiveRefreshTimer_Tick(object? sender, EventArgs e)
+        {
+            _liveRefreshTimer.Stop();
+            if (string.IsNullOrWhiteSpace(_currentNotePath))
+            {
+                return;
+            }
+
+            // The panels follow the unsaved editor text, read the same way LoadNote reads a file.
+            var content = GetEditorMarkupText();
+            var document = new NoteDocument
+            {
+                FilePath = _currentNotePath,
+                Title = _markdownService.ExtractTitle(_currentNotePath, content),
+                Content = content,
+                Tags = _markdownService.ExtractTags(content),
+                Links = _markdownService.ExtractLinks(content),
+                Headings = _markdownService.ExtractHeadings(content),
+                ModifiedAt = DateTime.Now
+            };
+            RefreshLivePanels(document);
+            UpdateMetrics(document);
+        }
+
+        private void LinkSuggestionTimer_Tick(object? sender, EventArgs e)
+        {
+            _linkSuggestionTimer.Stop();
+            var text = EditorTextBox.Text ?? string.Empty;
+            var beforeCaret = text.Substring(0, Math.Min(EditorTextBox.CaretIndex, text.Length));
+            var openIndex = beforeCaret.LastIndexOf("[[", StringComparison.Ordinal);
+            // Only a "[[" still open on the caret's line is completed.
+            if (openIndex < 0 || beforeCaret.IndexOf("]]", openIndex, StringComparison.Ordinal) >= 0)
+            {
+                return;
+            }
+
+            var query = beforeCaret.Substring(openIndex + 2);
+            if (query.Contains('\n'))
+            {
+                return;
+            }
+
+            // Links name a note by its file name, as GetBacklinks matches them.
+            var suggestions = EnumerateVaultMarkdownFiles(_vaultService.RootPath, includeSystemPaths: false)
+                .Select(Path.GetFileNameWithoutExtension)
+                .Where(name => name != null && name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .OrderBy(name => name)
+                .Take(5)
+                .ToList();
+            if (suggestions.Count > 0)
+            {
+                StatusTextBlock.Text = L("Bağlantı önerileri: ", "Link suggestions: ", "Keçid təklifləri: ") + string.Join(", ", suggestions);
+            }
+        }
+
+        private void RenderPreview(NoteDocument document)
+        {
+            var html = LivePreviewCheckBox.IsChecked == true
+                ? _markdownService.ToHtml(document.Title, document.Content)
+                : _markdownService.ToHtml(T("PreviewDisabled"), T("PreviewDisabled"));
+            // The browser reloads only when the page really changes, so typing that leaves the
+            // HTML alone does not flicker the preview.
+            if (string.Equals(html, _lastPreviewHtml, StringComparison.Ordinal))
+            {
+                return;
+            }
+
+            _lastPreviewHtml = html;
+            PreviewBrowser.NavigateToString(html);
+        }
+
+        private static int CountWords(string content)
+        {
+            return (content ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+        }
+
+        private void UpdateMetrics(NoteDocument document)
+        {
+            MetricsTextBlock.Text = Tf("MetricsFormat", CountWords(document.Content), document.Links.Count, document.Tags.Count);
+        }
+
+        private void UpdateVisibleNoteHeader(NoteDocument document)
+        {
+            var words = CountWords(document.Content);
+            VisibleNoteTitleTextBlock.Text = document.Title;
+            VisibleNoteMetaTextBlock.Text = Tf(
+                "VisibleMetaFormat",
+                document.ModifiedAt,
+                document.Tags.Count == 0 ? T("Untagged") : string.Join("  ", document.Tags),
+                document.Headings.Count);
+            VisibleNoteStatsTextBlock.Text = Tf("VisibleStatsFormat", words, document.Links.Count, document.Tags.Count);
+            VisibleNoteWordsTextBlock.Text = L(words + " kelime", words + " words");
+            VisibleNoteLinksTextBlock.Text = L(document.Links.Count + " bağlantı", document.Links.Count + " links");
+            VisibleNoteTagsTextBlock.Text = L(document.Tags.Count + " etiket", document.Tags.Count + " tags");
+        }
+
+        private void UpdateWindowTitle()
+        {
+            var noteTitle = string.IsNullOrWhiteSpace(_currentNotePath) ? string.Empty : CurrentNoteTitleTextBlock.Text;
+            Title = string.IsNullOrWhiteSpace(noteTitle)
+                ? T("WindowTitle")
+                : noteTitle + (_isDirty ? " *" : string.Empty) + " - " + T("WindowTitle");
+        }
+
+        private void UpdateEditorFontSizeText()
+        {
+            EditorFontSizeTextBlock.Text = Math.Round(EditorFontSlider.Value).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private void ApplyFocusMode()
+        {
+            SidebarBorder.Visibility = _focusModeEnabled ? Visibility.Collapsed : Visibility.Visible;
+            _session.FocusModeEnabled = _focusModeEnabled;
+        }
+
+        private void CreateNoteFromTemplate()
+        {
+            var template = TemplateComboBox.SelectedItem as TemplateDefinition;
+            var noteName = PromptForName(
+                L("Yeni not", "New note", "Yeni qeyd"),
+                L("Not adını yaz", "Enter the note name", "Qeydin adını yaz"),
+                template?.Name ?? "Yeni Not");
+            if (string.IsNullOrWhiteSpace(noteName))
+            {
+                return;
+            }
+
+            var notePath = _vaultService.CreateNote(GetSelectedFolderPath(), noteName, template);
+            RefreshVault();
+            OpenNote(notePath, saveCurrentFirst: true);
+            SelectTreeItemByPath(notePath);
+        }
+
+        private void ExportCurrentNoteToHtml()
+        {
+            if (string.IsNullOrWhiteSpace(_currentNotePath))
+            {
+                StatusTextBlock.Text = T("SaveNoteFirst");
+                return;
+            }
+
+            var content = GetEditorMarkupText();
+            var html = _markdownService.ToHtml(_markdownService.ExtractTitle(_currentNotePath, content), content);
+            var exportPath = _vaultService.ExportHtml(_currentNotePath, html);
+            StatusTextBlock.Text = L("HTML dışa aktarıldı: ", "HTML exported: ", "HTML ixrac edildi: ") + exportPath;
+        }
+
+        private void RefreshSearchResults()
+        {
+            var searchText = CommandPaletteSearchTextBox.Text ?? string.Empty;
+            // Index 0 is the "all tags" entry, so it filters nothing.
+            var tag = TagFilterComboBox.SelectedIndex > 0 ? TagFilterComboBox.SelectedItem as string ?? string.Empty : string.Empty;
+            SearchResultsListBox.ItemsSource = _vaultService.Search(searchText, tag, null);
+            CommandPaletteListBox.ItemsSource = _commands
+                .Where(command => command.Name.IndexOf(searchText.Trim(), StringComparison.OrdinalIgnoreCase) >= 0)
+                .ToList();
+        }
+
+        private void OpenCommandPalette()
+        {
+            // The preview is a native browser window that would be drawn over the overlay.
+            PreviewBrowser.Visibility = Visibility.Hidden;
+            CommandPaletteOverlay.Visibility = Visibility.Visible;
+            CommandPaletteSearchTextBox.Text = string.Empty;
+            RefreshSearchResults();
+            CommandPaletteSearchTextBox.Focus();
+        }
+
+        private void CloseCommandPalette()
+        {
+            CommandPaletteOverlay.Visibility = Visibility.Collapsed;
+            PreviewBrowser.Visibility = Visibility.Visible;
+        }
+
+        private void CommandPaletteOverlay_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            // Only a click on the scrim itself closes; clicks inside the card land on its children.
+            if (ReferenceEquals(e.OriginalSource, CommandPaletteOverlay))
+            {
+                CloseCommandPalette();
+            }
+        }
+
+        private void CommandPaletteOverlay_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.Escape)
+            {
+                CloseCommandPalette();
+                e.Handled = true;
+            }
+        }
+
+        private void OpenCreatedNote(string notePath)
+        {
+            RefreshVault();
+            OpenNote(notePath, saveCurrentFirst: true);
+            SelectTreeItemByPath(notePath);
+        }
+
+        private void CommandPaletteSearchTextBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            RefreshSearchResults();
+        }
+
+        private void TagFilterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // RefreshVault refills the tags while the palette is closed; the results follow on open.
+            if (CommandPaletteOverlay.Visibility == Visibility.Visible)
+            {
+                RefreshSearchResults();
+            }
+        }
+
+        private void SearchResultsListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (SearchResultsListBox.SelectedItem is not SearchResult result)
+            {
+                return;
+            }
+
+            CloseCommandPalette();
+            OpenNote(result.NotePath, saveCurrentFirst: true);
+            SelectTreeItemByPath(result.NotePath);
+        }
+
+        private void CommandPaletteListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (CommandPaletteListBox.SelectedItem is not CommandEntry command)
+            {
+                return;
+            }
+
+            // Cleared so that the same entry can be chosen again next time.
+            CommandPaletteListBox.SelectedItem = null;
+            CloseCommandPalette();
+            switch (command.Name)
+            {
+                case "Yeni Not":
+                    CreateNoteFromTemplate();
+                    break;
+                case "Yeni Konu":
+                    CreateRootFolderWithPrompt();
+                    break;
+                case "Yeni Haftalık Plan":
+                    OpenCurrentWeeklyPlanner();
+                    break;
+                case "Hızlı Not":
+                    OpenCreatedNote(_vaultService.CreateNote(
+                        GetSelectedFolderPath(),
+                        "Hızlı Not " + DateTime.Now.ToString("yyyy-MM-dd HHmm", System.Globalization.CultureInfo.InvariantCulture),
+                        null));
+                    break;
+                case "Odak Modunu Değiştir":
+                    _focusModeEnabled = !_focusModeEnabled;
+                    ApplyFocusMode();
+                    UpdateSettingsView();
+                    SaveSession();
+                    break;
+                case "Önizlemeyi Değiştir":
+                    LivePreviewCheckBox.IsChecked = LivePreviewCheckBox.IsChecked != true;
+                    break;
+                case "Kasayı Yenile":
+                    RefreshWorkspaceView();
+                    break;
+                case "HTML Dışa Aktar":
+                    ExportCurrentNoteToHtml();
+                    break;
+                default:
+                    // The template entries are "Yeni " and a template's name.
+                    TemplateComboBox.SelectedItem = TemplateComboBox.Items
+                        .OfType<TemplateDefinition>()
+                        .FirstOrDefault(template => command.Name == "Yeni " + template.Name);
+                    CreateNoteFromTemplate();
+                    break;
+            }
+        }
+
+        private void VersionHistoryListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (VersionHistoryListBox.SelectedItem is not NoteVersion version || string.IsNullOrWhiteSpace(_currentNotePath))
+            {
+                return;
+            }
+
+            // Restoring replaces the file, so unsaved edits are saved first and stay in history.
+            if (_isDirty && !SaveCurrentNote(true))
+            {
+                return;
+            }
+
+            var diff = _diffService.BuildLineDiff(_vaultService.LoadVersionContent(version), GetEditorMarkupText());
+            var restore = MessageBox.Show(
+                diff + Environment.NewLine + L("Bu sürüm geri yüklensin mi?", "Restore this version?", "Bu versiya bərpa edilsin?"),
+                version.DisplayLabel,
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Question) == MessageBoxResult.Yes;
+            if (!restore)
+            {
+                VersionHistoryListBox.SelectedItem = null;
+                return;
+            }
+
+            _vaultService.RestoreVersion(_currentNotePath, version);
+            OpenNote(_currentNotePath, saveCurrentFirst: false);
+            StatusTextBlock.Text = L("Sürüm geri yüklendi: ", "Version restored: ", "Versiya bərpa edildi: ") + version.DisplayLabel;
+        }
     }
 }

@@ -982,4 +982,157 @@ public partial class MainWindow : Window
             StatusTextBlock.Text = "Dosya yüklenemedi: " + ex.Message;
         }
     }
+
+    private void EditorTextBox_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        // Loading a note is no edit, and the utility views have no note to save.
+        if (_isLoadingEditorContent || string.IsNullOrWhiteSpace(_currentNotePath))
+            return;
+
+        _isDirty = true;
+        StatusTextBlock.Text = T("Creating");
+        UpdateWindowTitle();
+        foreach (var timer in new[] { _autosaveTimer, _liveRefreshTimer, _linkSuggestionTimer })
+        {
+            timer.Stop();
+            timer.Start();
+        }
+    }
+
+    private void EditorTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
+    {
+        PrepareUndoCheckpointForTextInput(e.Text);
+    }
+
+    private void EditorTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key is Key.Back or Key.Delete)
+        {
+            PrepareUndoCheckpointForDeletion(e.Key);
+        }
+        else if (IsNavigationKey(e.Key))
+        {
+            ResetTypingHistoryGrouping();
+            _lastEditorActionKind = EditorActionKind.None;
+        }
+    }
+
+    private void EditorTextBox_SelectionChanged(object sender, RoutedEventArgs e)
+    {
+        UpdateEditorFormattingButtonsState();
+    }
+
+    private void ToggleEditorSelectionFormatting(RoutedUICommand command, Func<bool> isFormattingActive, string formattingName)
+    {
+        ToggleEditorSelectionFormatting(
+            command,
+            isFormattingActive,
+            formattingName + L(" uygulandı", " applied", " tətbiq edildi"),
+            formattingName + L(" kaldırıldı", " removed", " götürüldü"),
+            formattingName + L(" yazımı açık", " typing on", " yazısı açıq"),
+            formattingName + L(" yazımı kapalı", " typing off", " yazısı bağlı"));
+    }
+
+    private void BoldSelectionButton_Click(object sender, RoutedEventArgs e)
+    {
+        ToggleEditorSelectionFormatting(EditingCommands.ToggleBold, IsBoldFormattingActive, T("Bold"));
+    }
+
+    private void ItalicSelectionButton_Click(object sender, RoutedEventArgs e)
+    {
+        ToggleEditorSelectionFormatting(EditingCommands.ToggleItalic, IsItalicFormattingActive, L("İtalik", "Italic", "Kursiv"));
+    }
+
+    private void UnderlineSelectionButton_Click(object sender, RoutedEventArgs e)
+    {
+        ToggleEditorSelectionFormatting(EditingCommands.ToggleUnderline, IsUnderlineFormattingActive, L("Altı çizili", "Underline", "Altdan xətt"));
+    }
+
+    private void FontDecreaseButton_Click(object sender, RoutedEventArgs e)
+    {
+        EditorFontSlider.Value -= 1;
+    }
+
+    private void FontIncreaseButton_Click(object sender, RoutedEventArgs e)
+    {
+        EditorFontSlider.Value += 1;
+    }
+
+    private void EditorFontSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        // The constructor applies the stored size itself.
+        if (_isInitializing)
+            return;
+
+        EditorTextBox.FontSize = MapEditorFontDisplaySizeToActual(EditorFontSlider.Value);
+        _session.FontSize = EditorTextBox.FontSize;
+        UpdateEditorFontSizeText();
+        UpdateSettingsView();
+        SaveSession();
+    }
+
+    private void EditorStylesButton_Click(object sender, RoutedEventArgs e)
+    {
+        EditorStylesCard.Visibility = EditorStylesCard.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    private void EditorFontPresetButton_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not string fontName)
+            return;
+
+        ApplyEditorFontFamily(fontName);
+        UpdateSettingsView();
+        SaveSession();
+        StatusTextBlock.Text = L("Yazı stili ayarlandı: ", "Font set: ", "Şrift ayarlandı: ") + fontName;
+    }
+
+    private void WeeklyPlannerFontPresetButton_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is string fontName)
+            ApplyWeeklyPlannerFontFamily(fontName);
+    }
+
+    /// <summary>
+    /// The language, theme and speech-rate buttons open their menus on a left click too.
+    /// </summary>
+    private void MenuButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { ContextMenu: { } menu } button)
+            return;
+
+        menu.PlacementTarget = button;
+        menu.Placement = PlacementMode.Bottom;
+        menu.IsOpen = true;
+    }
+
+    private void LanguageMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is string languageCode)
+            ApplyLanguage(languageCode, true);
+    }
+
+    private void ThemeMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is string themeCode)
+            ApplyTheme(themeCode, true);
+    }
+
+    private void LivePreviewCheckBox_Changed(object sender, RoutedEventArgs e)
+    {
+        // The constructor sets the stored state before any note is open.
+        if (_isInitializing)
+            return;
+
+        _session.PreviewVisible = LivePreviewCheckBox.IsChecked == true;
+        RenderPreview(new NoteDocument { Title = CurrentNoteTitleTextBlock.Text, Content = GetEditorMarkupText() });
+        UpdateSettingsView();
+        SaveSession();
+    }
+
+    private void OutlineListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (OutlineListBox.SelectedItem is NoteHeading heading)
+            EditorTextBox.ScrollToLine(heading.LineNumber);
+    }
 }

@@ -28,6 +28,7 @@ namespace NotDefteri
         {
             var normalizedSliderValue = NormalizeSpeechRateSliderValue(_speechRateSliderValue);
             var mappedRate = MapSliderToSpeechRate(normalizedSliderValue);
+            _session.SpeechRate = normalizedSliderValue;
 
             _speechSynthesizer.Rate = mappedRate;
 
@@ -119,6 +120,7 @@ namespace NotDefteri
             }
 
             EditorTextBox.FontFamily = new System.Windows.Media.FontFamily(fontName);
+            _session.EditorFontFamily = fontName;
         }
 
         private void ApplyWeeklyPlannerFontFamily(string fontName)
@@ -304,7 +306,7 @@ namespace NotDefteri
                 out _);
 
             RefreshVault();
-            OpenNote(starterNotePath, replaceCurrentContent: true);
+            OpenNote(starterNotePath, saveCurrentFirst: true);
             SelectTreeItemByPath(path);
             EditorTextBox.Focus();
             _contextMenuTarget = null;
@@ -378,7 +380,7 @@ namespace NotDefteri
                     RefreshVault();
                 }
 
-                OpenNote(notePath, replaceCurrentContent: true);
+                OpenNote(notePath, saveCurrentFirst: true);
                 // OpenNote may not switch notes, for example when leaving the current note is
                 // refused. Tree selection is then skipped so it matches the editor.
                 if (!string.Equals(_currentNotePath, notePath, StringComparison.OrdinalIgnoreCase))
@@ -455,7 +457,7 @@ namespace NotDefteri
                 _currentNotePath = newPath;
                 // Reopening without replacing content keeps the editor text while rebinding it to
                 // the renamed file.
-                OpenNote(_currentNotePath, replaceCurrentContent: false);
+                OpenNote(_currentNotePath, saveCurrentFirst: false);
                 CurrentNoteTitleTextBlock.Text = newName;
             }
 
@@ -512,6 +514,153 @@ namespace NotDefteri
             }
 
             _contextMenuTarget = element.DataContext as VaultItem;
+        }
+
+        private void VaultTreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            // Selection made by code, or by a tree rebuilt under the user, opens nothing.
+            if (_suppressVaultSelectionChanged || _isInitializing || e.NewValue is not VaultItem item)
+            {
+                return;
+            }
+
+            if (item.IsTrashItem)
+            {
+                OpenTrashEntry(item.TrashEntryId);
+            }
+            else if (item.IsFolder)
+            {
+                OpenTopicStarterNote(item);
+            }
+            else if (!string.Equals(_currentNotePath, item.FullPath, StringComparison.OrdinalIgnoreCase))
+            {
+                OpenNote(item.FullPath, saveCurrentFirst: true);
+            }
+            else if (item.IsHeading)
+            {
+                // Heading items exist only under the open note.
+                EditorTextBox.ScrollToLine(item.LineNumber);
+            }
+        }
+
+        /// <summary>
+        /// Rename and delete act on the tree's selection before the right-clicked item, so the
+        /// right-clicked item is selected as well as remembered.
+        /// </summary>
+        private void PrepareContextMenuAction(object sender)
+        {
+            SetContextMenuTargetFromSender(sender);
+            if (_contextMenuTarget != null)
+            {
+                SelectTreeItem(_contextMenuTarget);
+            }
+        }
+
+        private void ContextNewNoteMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            PrepareContextMenuAction(sender);
+            CreateNoteFromTemplate();
+        }
+
+        private void ContextChildNoteMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            PrepareContextMenuAction(sender);
+            // A topic has no companion folder; a note made from its menu goes into the topic.
+            if (_contextMenuTarget == null || _contextMenuTarget.IsFolder)
+            {
+                CreateNoteFromTemplate();
+                return;
+            }
+
+            var noteName = PromptForName(T("ContextChildNote"), L("Not adını yaz", "Enter the note name", "Qeydin adını yaz"), "Yeni Not");
+            if (string.IsNullOrWhiteSpace(noteName))
+            {
+                return;
+            }
+
+            OpenCreatedNote(_vaultService.CreateChildNote(_contextMenuTarget.FullPath, noteName, TemplateComboBox.SelectedItem as TemplateDefinition));
+        }
+
+        private void ContextNewTopicMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            PrepareContextMenuAction(sender);
+            CreateFolderWithPrompt(GetSelectedFolderPath());
+        }
+
+        private void ContextRenameMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            PrepareContextMenuAction(sender);
+            RenameSelectedItem();
+        }
+
+        private void ContextDeleteMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            PrepareContextMenuAction(sender);
+            DeleteSelectedItem();
+        }
+
+        private void RenameCurrentItemButton_Click(object sender, RoutedEventArgs e)
+        {
+            RenameSelectedItem();
+        }
+
+        private void DeleteCurrentItemButton_Click(object sender, RoutedEventArgs e)
+        {
+            DeleteSelectedItem();
+        }
+
+        private void NewTitleButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (_workspaceViewMode == WorkspaceViewMode.Note)
+            {
+                CreateRootFolderWithPrompt();
+            }
+            else
+            {
+                ShowNotesView(true);
+            }
+        }
+
+        private void TrashButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (_workspaceViewMode == WorkspaceViewMode.Trash)
+            {
+                ShowNotesView(true);
+            }
+            else
+            {
+                ShowTrashView();
+            }
+        }
+
+        private void RestoreTrashItemButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(_currentTrashEntryId))
+            {
+                StatusTextBlock.Text = T("TrashRestoreSelectFirst");
+                return;
+            }
+
+            string restoredPath;
+            try
+            {
+                restoredPath = _vaultService.RestoreTrashEntry(_currentTrashEntryId);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                restoredPath = string.Empty;
+            }
+
+            if (string.IsNullOrWhiteSpace(restoredPath))
+            {
+                StatusTextBlock.Text = T("TrashRestoreFailed");
+                return;
+            }
+
+            // With no entry open, the refresh shows the trash overview again.
+            _currentTrashEntryId = string.Empty;
+            RefreshVault();
+            StatusTextBlock.Text = Tf("TrashRestored", Path.GetFileNameWithoutExtension(restoredPath));
         }
     }
 }

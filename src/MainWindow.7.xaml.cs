@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -572,7 +573,7 @@ namespace NotDefteri
             insights.TrashCount = _vaultService.GetTrashEntries().Count;
 
             // Every file outside system folders counts as either a weekly plan or a note.
-            foreach (var markdownFile in EnumerateVaultMarkdownFiles(_vaultService.RootPath, includeSystemFolders: false))
+            foreach (var markdownFile in EnumerateVaultMarkdownFiles(_vaultService.RootPath, includeSystemPaths: false))
             {
                 if (_vaultService.IsWeeklyPlannerNotePath(markdownFile))
                 {
@@ -599,7 +600,7 @@ namespace NotDefteri
             var historyPath = Path.Combine(_vaultService.RootPath, ".history");
             if (SafeDirectoryExists(historyPath))
             {
-                insights.VersionCount = EnumerateVaultMarkdownFiles(historyPath, includeSystemFolders: true).Count();
+                insights.VersionCount = EnumerateVaultMarkdownFiles(historyPath, includeSystemPaths: true).Count();
             }
 
             return insights;
@@ -628,6 +629,100 @@ namespace NotDefteri
                 {
                     ApplyTheme(tag, true);
                 }
+            }
+        }
+
+        private VaultItem? FindItemByPath(IEnumerable<VaultItem>? items, string fullPath)
+        {
+            if (items == null || string.IsNullOrWhiteSpace(fullPath)) return null;
+
+            // A note is checked before its children, so its heading items, which share its path,
+            // are never returned in its place.
+            foreach (var item in items)
+            {
+                if (!item.IsHeading && string.Equals(item.FullPath, fullPath, StringComparison.OrdinalIgnoreCase))
+                    return item;
+
+                var found = FindItemByPath(item.Children, fullPath);
+                if (found != null)
+                    return found;
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// The tree item under a mouse event's source, found by walking up to its TreeViewItem.
+        /// </summary>
+        private VaultItem? ResolveDropTarget(object originalSource)
+        {
+            var element = originalSource as DependencyObject;
+            while (element != null && element is not TreeViewItem)
+            {
+                // Text runs are content elements outside the visual tree; their logical parent
+                // leads back into it.
+                element = element is System.Windows.Media.Visual
+                    ? System.Windows.Media.VisualTreeHelper.GetParent(element)
+                    : LogicalTreeHelper.GetParent(element);
+            }
+
+            return (element as TreeViewItem)?.DataContext as VaultItem;
+        }
+
+        /// <summary>
+        /// New notes go into the selected topic, or beside the selected or open note, else into
+        /// the vault root.
+        /// </summary>
+        private string GetSelectedFolderPath()
+        {
+            var target = ResolveActionTarget();
+            if (target == null) return _vaultService.RootPath;
+
+            return target.IsFolder
+                ? target.FullPath
+                : Path.GetDirectoryName(target.FullPath) ?? _vaultService.RootPath;
+        }
+
+        private void AttachCurrentNoteStructure()
+        {
+            if (string.IsNullOrWhiteSpace(_currentNotePath) || !File.Exists(_currentNotePath)) return;
+
+            UpdateTreeHeadings(_vaultService.LoadNote(_currentNotePath));
+        }
+
+        /// <summary>
+        /// The open note's headings become heading items at the top of its tree item's children.
+        /// </summary>
+        private void UpdateTreeHeadings(NoteDocument document)
+        {
+            var noteItem = FindItemByPath(_vaultItems, document.FilePath);
+            if (noteItem == null) return;
+
+            // Replacing the items can move the tree's selection; that is not a user's choice.
+            _suppressVaultSelectionChanged = true;
+            try
+            {
+                foreach (var heading in noteItem.Children.Where(child => child.IsHeading).ToList())
+                    noteItem.Children.Remove(heading);
+
+                for (var index = 0; index < document.Headings.Count; index++)
+                {
+                    var heading = document.Headings[index];
+                    noteItem.Children.Insert(index, new VaultItem
+                    {
+                        Name = heading.Text,
+                        FullPath = document.FilePath,
+                        RelativePath = noteItem.RelativePath,
+                        IsHeading = true,
+                        LineNumber = heading.LineNumber,
+                        IconGlyph = new string('#', heading.Level),
+                        SecondaryText = "H" + heading.Level
+                    });
+                }
+            }
+            finally
+            {
+                _suppressVaultSelectionChanged = false;
             }
         }
     }

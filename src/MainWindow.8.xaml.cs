@@ -484,9 +484,9 @@ namespace NotDefteri
                 SaveSession();
                 _isRestarting = true;
 
-                // ResourceAssembly.Location gives the path of the app's own executable, which is
-                // what gets relaunched.
-                var executablePath = System.Windows.Application.ResourceAssembly.Location;
+                // Environment.ProcessPath is the app's own executable, which is what gets
+                // relaunched; on .NET the ResourceAssembly's Location is its .dll, not the .exe.
+                var executablePath = Environment.ProcessPath ?? System.Windows.Application.ResourceAssembly.Location;
 
                 var process = new ProcessStartInfo
                 {

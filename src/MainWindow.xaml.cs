@@ -37,6 +37,7 @@ namespace NotDefteri
         /// callers compare the result against.
         /// </summary>
         private const FileAttributes InvalidFileAttributes = (FileAttributes)(-1);
+        private static readonly IntPtr InvalidFindHandle = new IntPtr(-1);
 
         private readonly MarkdownService _markdownService;
         private readonly DiffService _diffService;
@@ -59,7 +60,7 @@ namespace NotDefteri
         private readonly Stack<EditorHistoryState> _editorRedoStack = new();
         private readonly bool _hasTurkishVoice;
         private readonly string _selectedVoiceName;
-        private object? _oneCoreSpeechVoice;
+        private dynamic? _oneCoreSpeechVoice;
         private bool _useOneCoreSpeechVoice;
         private ObservableCollection<VaultItem> _vaultItems;
         private VaultItem? _contextMenuTarget;
@@ -304,5 +305,61 @@ namespace NotDefteri
             // Every language change is saved at once, including the call made during startup.
             SaveSession();
         }
+    }
+
+    public enum WorkspaceViewMode
+    {
+        Note,
+        Trash,
+        Settings
+    }
+
+    public enum EditorActionKind
+    {
+        None,
+        Typing,
+        Deleting,
+        TextTransform,
+        Alignment
+    }
+
+    /// <summary>
+    /// One undo or redo step of the editor: its text, markup, selection, caret and alignment.
+    /// </summary>
+    public class EditorHistoryState
+    {
+        public string Text { get; set; } = string.Empty;
+        public string MarkupText { get; set; } = string.Empty;
+        public int SelectionStart { get; set; }
+        public int SelectionLength { get; set; }
+        public int CaretIndex { get; set; }
+        public TextAlignment Alignment { get; set; }
+    }
+
+    public class CommandEntry
+    {
+        public string Name { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// The voice chosen for a text: a SAPI voice by name, or a OneCore COM voice object.
+    /// </summary>
+    public class SpeechVoiceSelection
+    {
+        public bool IsAvailable { get; set; }
+        public bool UseOneCore { get; set; }
+        public object? OneCoreVoice { get; set; }
+        public string VoiceName { get; set; } = string.Empty;
+        public string LanguageCode { get; set; } = string.Empty;
+    }
+
+    public class VaultInsights
+    {
+        public int NoteCount { get; set; }
+        public int WeeklyPlanCount { get; set; }
+        public int TopicCount { get; set; }
+        public int TrashCount { get; set; }
+        public int VersionCount { get; set; }
+        public long TotalBytes { get; set; }
     }
 }
