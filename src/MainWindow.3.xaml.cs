@@ -894,6 +894,7 @@ namespace NotDefteri
 
             // Links name a note by its file name, as GetBacklinks matches them.
             var suggestions = EnumerateVaultMarkdownFiles(_vaultService.RootPath, includeSystemPaths: false)
+                .Where(path => !_vaultService.IsTopicContentNotePath(path))
                 .Select(Path.GetFileNameWithoutExtension)
                 .Where(name => name != null && name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
