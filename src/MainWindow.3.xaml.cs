@@ -813,6 +813,8 @@ namespace NotDefteri
                 if (_isDirty)
                 {
                     _vaultService.SaveNote(_currentNotePath, GetEditorMarkupText());
+                    // A changed save adds a history snapshot, so the version list is read again.
+                    VersionHistoryListBox.ItemsSource = _vaultService.GetVersions(_currentNotePath);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -829,8 +831,6 @@ namespace NotDefteri
 
             _isDirty = false;
             AutosaveStop();
-            // A changed save adds a history snapshot, so the version list is read again.
-            VersionHistoryListBox.ItemsSource = _vaultService.GetVersions(_currentNotePath);
             StatusTextBlock.Text = T("Saved");
             UpdateWindowTitle();
             return true;
