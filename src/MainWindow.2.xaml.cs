@@ -38,6 +38,9 @@ namespace NotDefteri
             BottomSpeakLabelTextBlock.Text = L("Seslendir", "Speak", "Səsləndir");
             BottomSpeakStartTextBlock.Text = L("Başlat", "Start", "Başlat");
             BottomSpeakStopTextBlock.Text = L("Durdur", "Stop", "Dayandır");
+            NewNoteButton.ToolTip = T("NoteTooltip");
+            NewNoteButtonTextBlock.Text = T("Note");
+            SearchButton.ToolTip = T("SearchTooltip");
             LanguageButton.ToolTip = T("LanguageTooltip");
             LanguageButtonTextBlock.Text = GetSelectedLanguageShortCode();
             ThemeButton.ToolTip = T("ThemeTooltip");

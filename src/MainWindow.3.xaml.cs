@@ -963,7 +963,11 @@ namespace NotDefteri
 
         private void ApplyFocusMode()
         {
-            SidebarBorder.Visibility = _focusModeEnabled ? Visibility.Collapsed : Visibility.Visible;
+            // Only the explorer is hidden: the sidebar keeps its buttons, so Settings, Trash and
+            // the way back to notes stay in reach, and it shrinks to their width.
+            VaultTreeView.Visibility = _focusModeEnabled ? Visibility.Collapsed : Visibility.Visible;
+            VaultLocationTextBlock.Visibility = VaultTreeView.Visibility;
+            SidebarBorder.Width = _focusModeEnabled ? double.NaN : 290;
             _session.FocusModeEnabled = _focusModeEnabled;
         }
 
@@ -1012,6 +1016,12 @@ namespace NotDefteri
 
         private void OpenCommandPalette()
         {
+            // The planner overlay would cover the palette.
+            if (WeeklyPlannerOverlay.Visibility == Visibility.Visible)
+            {
+                return;
+            }
+
             // The preview is a native browser window that would be drawn over the overlay.
             PreviewBrowser.Visibility = Visibility.Hidden;
             CommandPaletteOverlay.Visibility = Visibility.Visible;

@@ -342,6 +342,7 @@ namespace NotDefteri
 
             UpdateWorkspaceSurfaceVisibility();
             UpdateSidebarHeaderTitle();
+            UpdatePrimarySidebarAction();
             UpdateHeaderActionButtons();
             UpdateSettingsView();
             UpdateWindowTitle();

@@ -53,6 +53,7 @@ namespace NotDefteri
 
             _focusModeEnabled = toggle.IsChecked == true;
             ApplyFocusMode();
+            UpdateSettingsView();
             SaveSession();
             StatusTextBlock.Text = _focusModeEnabled
                 ? L("Odak modu açıldı", "Focus mode enabled", "Fokus rejimi açıldı")
