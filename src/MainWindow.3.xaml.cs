@@ -870,6 +870,7 @@ namespace NotDefteri
                 Headings = _markdownService.ExtractHeadings(content),
                 ModifiedAt = DateTime.Now
             };
+            OutlineListBox.ItemsSource = document.Headings;
             RefreshLivePanels(document);
             UpdateMetrics(document);
         }
@@ -921,6 +922,13 @@ namespace NotDefteri
 
             _lastPreviewHtml = html;
             PreviewBrowser.NavigateToString(html);
+        }
+
+        private void PreviewBrowser_Navigating(object sender, System.Windows.Navigation.NavigatingCancelEventArgs e)
+        {
+            // Clicked links point at exported pages that do not exist beside the preview; only
+            // NavigateToString loads, which carry no Uri, are shown.
+            e.Cancel = e.Uri != null;
         }
 
         private static int CountWords(string content)

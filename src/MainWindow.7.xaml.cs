@@ -703,8 +703,8 @@ namespace NotDefteri
             _suppressVaultSelectionChanged = true;
             try
             {
-                foreach (var heading in noteItem.Children.Where(child => child.IsHeading).ToList())
-                    noteItem.Children.Remove(heading);
+                // Notes opened before lose their heading items, so only the open note has them.
+                RemoveTreeHeadings(_vaultItems);
 
                 for (var index = 0; index < document.Headings.Count; index++)
                 {
@@ -724,6 +724,16 @@ namespace NotDefteri
             finally
             {
                 _suppressVaultSelectionChanged = false;
+            }
+
+            static void RemoveTreeHeadings(IEnumerable<VaultItem> items)
+            {
+                foreach (var item in items)
+                {
+                    foreach (var heading in item.Children.Where(child => child.IsHeading).ToList())
+                        item.Children.Remove(heading);
+                    RemoveTreeHeadings(item.Children);
+                }
             }
         }
     }

@@ -30,6 +30,13 @@ namespace NotDefteri.Services
                 response.EnsureSuccessStatusCode();
                 using (var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync()))
                 {
+                    // Some failures come in a 200 answer, whose responseStatus (a number or a
+                    // string) is then not 200 and whose translatedText holds the error message.
+                    if (json.RootElement.GetProperty("responseStatus").ToString() != "200")
+                    {
+                        throw new HttpRequestException(json.RootElement.GetProperty("responseDetails").ToString());
+                    }
+
                     // A missing responseData or translatedText throws, and the caller reports it.
                     return json.RootElement.GetProperty("responseData").GetProperty("translatedText").GetString() ?? string.Empty;
                 }

@@ -45,5 +45,15 @@ namespace NotDefteri.Tests
 
             await Assert.ThrowsAsync<HttpRequestException>(() => new TranslationService().TranslateAsync("merhaba", "tr", "en"));
         }
+
+        [Fact]
+        public async Task TranslateAsync_RefusalInOkAnswer_ThrowsWithReason()
+        {
+            Environment.SetEnvironmentVariable("NOTDEFTERI_TRANSLATION_URL", _server.BaseAddress);
+
+            var error = await Assert.ThrowsAsync<HttpRequestException>(() => new TranslationService().TranslateAsync("hello", "en", "en"));
+
+            Assert.Equal("please select two distinct languages", error.Message);
+        }
     }
 }
