@@ -781,9 +781,10 @@ namespace NotDefteri
         private void SaveSession()
         {
             // The font, preview, focus and speech settings are written into _session where they
-            // change. The open note or plan is taken only after startup: until then the loaded
-            // session is written back as it was, so the note to reopen is not lost.
-            if (!_isInitializing)
+            // change. The open note or plan is taken only after startup and in the notes view:
+            // until then the loaded session is written back as it was, and Settings and Trash,
+            // which clear _currentNotePath, keep the note that OpenNote stored.
+            if (!_isInitializing && _workspaceViewMode == WorkspaceViewMode.Note)
             {
                 _session.CurrentNotePath = WeeklyPlannerOverlay.Visibility == Visibility.Visible
                     ? _currentWeeklyPlanPath

@@ -266,8 +266,22 @@ namespace NotDefteri
                 return;
             }
 
+            // Pressing on a note opens it, so the dragged note is usually the open one: its edits
+            // are saved first, and after the move the editor follows the file, as a rename does.
+            var isOpenNote = string.Equals(source.FullPath, _currentNotePath, StringComparison.OrdinalIgnoreCase);
+            if (isOpenNote && _isDirty && !SaveCurrentNote(true))
+            {
+                _draggedItem = null;
+                return;
+            }
+
             _vaultService.MoveItem(source.FullPath, targetFolder);
             RefreshVault();
+            if (isOpenNote && !File.Exists(source.FullPath))
+            {
+                OpenNote(Path.Combine(targetFolder, Path.GetFileName(source.FullPath)), saveCurrentFirst: false);
+            }
+
             StatusTextBlock.Text = "Hiyerarşide taşındı";
             _draggedItem = null;
         }
@@ -275,8 +289,10 @@ namespace NotDefteri
         // ── OnClosing ─────────────────────────────────────────
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
-            // Unsaved edits are written before the timers and speech are stopped, while the editor
-            // state is still in place.
+            // Unsaved edits, and an open plan, are written before the timers and speech are
+            // stopped, while the editor state is still in place.
+            if (WeeklyPlannerOverlay.Visibility == Visibility.Visible)
+                SaveWeeklyPlanner();
             if (_isDirty)
                 SaveCurrentNote(silent: false);
 

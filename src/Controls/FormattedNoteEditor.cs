@@ -725,7 +725,7 @@ namespace NotDefteri.Controls
 
                 if (IsVisibleLineBreakBoundary(pointer, context))
                 {
-                    if (remaining <= Environment.NewLine.Length)
+                    if (remaining < Environment.NewLine.Length)
                     {
                         return pointer;
                     }
