@@ -992,10 +992,7 @@ namespace NotDefteri
                 return;
             }
 
-            var notePath = _vaultService.CreateNote(GetSelectedFolderPath(), noteName, template);
-            RefreshVault();
-            OpenNote(notePath, saveCurrentFirst: true);
-            SelectTreeItemByPath(notePath);
+            OpenCreatedNote(_vaultService.CreateNote(GetSelectedFolderPath(), noteName, template));
         }
 
         private void ExportCurrentNoteToHtml()
