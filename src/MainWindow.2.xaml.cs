@@ -300,10 +300,10 @@ namespace NotDefteri
 
             var historyRoot = Path.Combine(_vaultService.RootPath, ".history");
             var trashRoot = Path.Combine(_vaultService.RootPath, ".trash");
-            // This is a plain prefix test on the raw string, so any sibling whose name starts with
-            // ".history" or ".trash" (such as ".trashbin") also counts as a system path.
-            return path.StartsWith(historyRoot, StringComparison.OrdinalIgnoreCase)
-                   || path.StartsWith(trashRoot, StringComparison.OrdinalIgnoreCase);
+            // The separator is added on both sides, so the folders themselves and what they hold
+            // count, while a sibling such as ".trashbin" does not.
+            return (path + Path.DirectorySeparatorChar).StartsWith(historyRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+                   || (path + Path.DirectorySeparatorChar).StartsWith(trashRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private IEnumerable<string> EnumerateVaultMarkdownFiles(string rootPath, bool includeSystemPaths)

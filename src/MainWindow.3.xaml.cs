@@ -352,15 +352,20 @@ namespace NotDefteri
                     StatusTextBlock.Text = T("ViewRefreshed");
                     break;
                 case WorkspaceViewMode.Trash:
-                    RenderTrashView();
+                    // RefreshVault has already reopened a trash entry that is still there.
+                    if (string.IsNullOrWhiteSpace(_currentTrashEntryId))
+                    {
+                        RenderTrashView();
+                    }
+
                     StatusTextBlock.Text = T("ViewRefreshed");
                     break;
                 default:
-                    // The note is reopened from disk only if it still exists. Passing false skips
-                    // the save, so any unsaved editor text is replaced by the file contents.
+                    // The note is reopened from disk only if it still exists. Unsaved editor text
+                    // is saved first, so the reload does not replace it with the file contents.
                     if (!string.IsNullOrWhiteSpace(_currentNotePath) && File.Exists(_currentNotePath))
                     {
-                        OpenNote(_currentNotePath, false);
+                        OpenNote(_currentNotePath, true);
                     }
 
                     StatusTextBlock.Text = T("ViewRefreshed");

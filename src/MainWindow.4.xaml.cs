@@ -669,8 +669,15 @@ public partial class MainWindow : Window
                 return;
             }
 
+            // The span is pinned before the await as a text range, which follows edits, and is
+            // selected again after it, so typing or clicking meanwhile cannot move the result.
+            var targetEditor = (WeeklyPlannerOverlay.Visibility == Visibility.Visible ? GetCurrentWeeklyPlannerEditor() : null) ?? EditorTextBox;
+            if (ReferenceEquals(targetEditor, EditorTextBox) && EditorTextBox.SelectionLength == 0)
+                EditorTextBox.Select(_pendingEditorSelectionStart, _pendingEditorSelectionLength);
+            var targetRange = new TextRange(targetEditor.Selection.Start, targetEditor.Selection.End);
             var translatedText = await _translationService.TranslateAsync(sourceText, detectedLanguage, targetLanguageCode);
             RememberTranslation(memoryKey, translatedText);
+            targetEditor.Selection.Select(targetRange.Start, targetRange.End);
             ReplaceActiveSelection(translatedText);
             StatusTextBlock.Text = T("TranslationDone");
         }
@@ -827,11 +834,11 @@ public partial class MainWindow : Window
                     _pendingWeeklySelectionEnd is not null)
                 {
                     var selection = new TextRange(_pendingWeeklySelectionStart, _pendingWeeklySelectionEnd);
-                    selection.Text = translatedText ?? string.Empty;
+                    selection.Text = KeepOuterWhitespace(selection.Text, translatedText);
                 }
                 else
                 {
-                    weeklyEditor.Selection.Text = translatedText ?? string.Empty;
+                    weeklyEditor.Selection.Text = KeepOuterWhitespace(currentSelection, translatedText);
                 }
 
                 _pendingWeeklySelectionStart = null;
@@ -851,11 +858,22 @@ public partial class MainWindow : Window
             ? EditorTextBox.SelectionLength
             : _pendingEditorSelectionLength;
 
-        ReplaceEditorSelection(replacementStart, replacementLength, translatedText ?? string.Empty);
+        EditorTextBox.Select(replacementStart, replacementLength);
+        ReplaceEditorSelection(replacementStart, replacementLength, KeepOuterWhitespace(EditorTextBox.SelectedText, translatedText));
         _pendingEditorSelectionStart = 0;
         _pendingEditorSelectionLength = 0;
         _pendingTranslationText = string.Empty;
         EditorTextBox.Focus();
+    }
+
+    /// <summary>
+    /// The text is trimmed before it is translated, so the whitespace around the replaced span,
+    /// such as a selected line break, is put back around the result.
+    /// </summary>
+    private static string KeepOuterWhitespace(string spanText, string? translatedText)
+    {
+        var withoutLeading = spanText.TrimStart();
+        return spanText[..^withoutLeading.Length] + (translatedText ?? string.Empty) + withoutLeading[withoutLeading.TrimEnd().Length..];
     }
 
     private void TranslateSelectionButton_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -73,10 +73,10 @@ namespace NotDefteri
                     try
                     {
                         dynamic oneCoreVoice = voice.OneCoreVoice;
-                        // The second argument is a flag value passed to the COM Speak call; the
-                        // call runs on a worker thread so the UI stays responsive, and status
-                        // updates go back through the Dispatcher.
-                        oneCoreVoice.Speak(textToRead, 1);
+                        // Flag value 0 makes the COM Speak call return only when reading ends, so
+                        // "completed" follows the speech; the call runs on a worker thread so the
+                        // UI stays responsive, and status updates go back through the Dispatcher.
+                        oneCoreVoice.Speak(textToRead, 0);
                         Dispatcher.Invoke(() =>
                         {
                             StatusTextBlock.Text = "Seslendirme tamamlandı";

@@ -253,7 +253,7 @@ namespace NotDefteri
             value = Regex.Replace(value, @"\bURL\b", "U Ar El", RegexOptions.IgnoreCase);
             value = Regex.Replace(value, @"\bHTTP\b", "H T T P", RegexOptions.IgnoreCase);
             value = Regex.Replace(value, @"\bHTTPS\b", "H T T P S", RegexOptions.IgnoreCase);
-            value = Regex.Replace(value, @"\bC#\b", "C sharp", RegexOptions.IgnoreCase);
+            value = Regex.Replace(value, @"\bC#(?!\w)", "C sharp", RegexOptions.IgnoreCase);
             value = Regex.Replace(value, @"\bJS\b", "Ce Es", RegexOptions.IgnoreCase);
             value = Regex.Replace(value, @"\bTS\b", "Te Es", RegexOptions.IgnoreCase);
             value = Regex.Replace(value, @"\bUI\b", "Yu Ay", RegexOptions.IgnoreCase);
@@ -263,8 +263,8 @@ namespace NotDefteri
             value = Regex.Replace(value, @"\bRAM\b", "Rem", RegexOptions.IgnoreCase);
             value = Regex.Replace(value, @"\bSEO\b", "Se O", RegexOptions.IgnoreCase);
             value = Regex.Replace(value, @"\bWWW\b", "Ve Ve Ve", RegexOptions.IgnoreCase);
-            value = Regex.Replace(value, @"\bvs\.\b", "ve saire", RegexOptions.IgnoreCase);
-            value = Regex.Replace(value, @"\betc\.\b", "ve benzeri", RegexOptions.IgnoreCase);
+            value = Regex.Replace(value, @"\bvs\.(?!\w)", "ve saire", RegexOptions.IgnoreCase);
+            value = Regex.Replace(value, @"\betc\.(?!\w)", "ve benzeri", RegexOptions.IgnoreCase);
 
             // Repeated sentence punctuation collapses to its first character. The next two steps
             // remove spaces before punctuation and ensure one space after it, and the last step
@@ -459,6 +459,11 @@ namespace NotDefteri
                 // the renamed file.
                 OpenNote(_currentNotePath, saveCurrentFirst: false);
                 CurrentNoteTitleTextBlock.Text = newName;
+            }
+            else if (!File.Exists(_currentNotePath))
+            {
+                // An open child note has moved along with the renamed note's child-note folder.
+                UpdateCurrentNotePathForMovedFolder(Path.ChangeExtension(oldPath, null), Path.ChangeExtension(newPath, null));
             }
 
             RefreshVault();

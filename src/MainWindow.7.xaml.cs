@@ -39,10 +39,11 @@ namespace NotDefteri
                     MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
 
-            // Aktif not silinecekse temizle
+            // Aktif not (ya da onunla çöpe giden bir alt notu) silinecekse temizle
             if (!target.IsFolder &&
-                string.Equals(_currentNotePath, target.FullPath,
-                    StringComparison.OrdinalIgnoreCase))
+                (string.Equals(_currentNotePath, target.FullPath,
+                    StringComparison.OrdinalIgnoreCase) ||
+                 IsCurrentNoteInsideFolder(Path.ChangeExtension(target.FullPath, null))))
             {
                 AutosaveStop();
                 _currentNotePath = string.Empty;

@@ -226,7 +226,7 @@ namespace NotDefteri
                     try
                     {
                         dynamic speechVoice = _oneCoreSpeechVoice;
-                        speechVoice.Speak(sampleText, 1);
+                        speechVoice.Speak(sampleText, 0);
                         Dispatcher.Invoke(() => StatusTextBlock.Text = L("Örnek ses tamamlandı", "Sample playback finished", "Nümunə səs tamamlandı"));
                     }
                     catch (Exception ex)

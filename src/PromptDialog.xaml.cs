@@ -33,8 +33,10 @@ public partial class PromptDialog : Window
             {
                 this.NameTextBox.Focus();
                 Keyboard.Focus(this.NameTextBox);
-                this.NameTextBox.SelectAll();
                 this.NameTextBox.CaretIndex = this.NameTextBox.Text.Length;
+                // Selecting comes last, as moving the caret clears a selection; typing then
+                // replaces the initial value.
+                this.NameTextBox.SelectAll();
             }), DispatcherPriority.Input);
         };
     }

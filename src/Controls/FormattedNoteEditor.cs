@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -273,7 +274,7 @@ namespace NotDefteri.Controls
                     continue;
                 }
 
-                var run = new Run(segment.Text);
+                var run = new Run(DecodeMarkupText(segment.Text));
 
                 if (segment.IsBold)
                 {
@@ -398,9 +399,35 @@ namespace NotDefteri.Controls
                 {
                     builder.Append(SerializeParagraph(paragraph));
                 }
+                else
+                {
+                    // A pasted list, table or section keeps its text: each paragraph inside it
+                    // becomes a line of its own.
+                    builder.Append(string.Join(Environment.NewLine, EnumerateParagraphs(block).Select(SerializeParagraph)));
+                }
             }
 
             return builder.ToString();
+        }
+
+        private static IEnumerable<Paragraph> EnumerateParagraphs(DependencyObject element)
+        {
+            if (element is Paragraph paragraph)
+            {
+                yield return paragraph;
+                yield break;
+            }
+
+            foreach (var child in LogicalTreeHelper.GetChildren(element))
+            {
+                if (child is DependencyObject childElement)
+                {
+                    foreach (var innerParagraph in EnumerateParagraphs(childElement))
+                    {
+                        yield return innerParagraph;
+                    }
+                }
+            }
         }
 
         /// <summary>
@@ -425,12 +452,30 @@ namespace NotDefteri.Controls
                 };
 
                 AppendStyleTransition(builder, activeState, nextState);
-                builder.Append(segment.Text);
+                builder.Append(EscapeMarkupText(segment.Text));
                 activeState = nextState;
             }
 
             AppendStyleTransition(builder, activeState, new InlineStyleState());
-            return builder.ToString();
+            // Typed stars that LoadMarkup would read as legacy bold or italic are written as
+            // "&#42;"; the tags themselves hold no stars.
+            var line = builder.ToString();
+            return LegacyBoldRegex.IsMatch(line) || LegacyItalicRegex.IsMatch(line) ? line.Replace("*", "&#42;") : line;
+        }
+
+        /// <summary>
+        /// Typed text that reads as a tag is kept as text: the tag's "&lt;" is written as "&amp;lt;",
+        /// and an "&amp;" that would start one of the entities LoadMarkup reads back as "&amp;amp;".
+        /// </summary>
+        private static string EscapeMarkupText(string text)
+        {
+            var escaped = Regex.Replace(text, "&(?=lt;|#42;|amp;)", "&amp;");
+            return Regex.Replace(escaped, "<(?=/?(b|i|u|strong|em)>)", "&lt;", RegexOptions.IgnoreCase);
+        }
+
+        private static string DecodeMarkupText(string text)
+        {
+            return Regex.Replace(text, "&(lt|#42|amp);", match => match.Groups[1].Value == "lt" ? "<" : match.Groups[1].Value == "amp" ? "&" : "*");
         }
 
         private static IEnumerable<StyledSegment> EnumerateStyledSegments(

@@ -434,9 +434,15 @@ namespace NotDefteri.Services
                 }
 
                 File.Move(sourcePath, targetPath);
-                // The child-note folder and the leading "# " title follow the file rename. A
-                // folder rename changes neither of these, nor the mirrored history.
+                // The child-note folder, the history and the leading "# " title follow the file
+                // rename; a history folder already under the new name is kept as it is. A folder
+                // rename changes none of these, nor the mirrored history.
                 RenameCompanionFolder(sourcePath, targetPath);
+                if (SafeDirectoryExists(GetHistoryDirectory(sourcePath)) && !SafeDirectoryExists(GetHistoryDirectory(targetPath)))
+                {
+                    Directory.Move(GetHistoryDirectory(sourcePath), GetHistoryDirectory(targetPath));
+                }
+
                 UpdateNoteTitle(targetPath, newName);
                 return targetPath;
             }

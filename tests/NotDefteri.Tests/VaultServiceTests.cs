@@ -111,15 +111,17 @@ namespace NotDefteri.Tests
         }
 
         [Fact]
-        public void RenameItem_NoteTakesCompanionFolderAndTitleAlong()
+        public void RenameItem_NoteTakesCompanionFolderHistoryAndTitleAlong()
         {
             var note = Write("A.md", "# A\n\ntext");
+            _vault.SaveNote(note, "# A\n\nedited");
             _vault.CreateChildNote(note, "Alt", null);
 
             var renamed = _vault.RenameItem(note, "B");
 
             Assert.Equal(P("B.md"), renamed);
-            Assert.Equal("# B\n\ntext", File.ReadAllText(renamed));
+            Assert.Equal("# B\n\nedited", File.ReadAllText(renamed));
+            Assert.Equal("# A\n\ntext", _vault.LoadVersionContent(Assert.Single(_vault.GetVersions(renamed))));
             Assert.True(File.Exists(P("B", "Alt.md")));
             Assert.False(Directory.Exists(P("A")));
         }
