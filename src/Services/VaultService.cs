@@ -438,9 +438,11 @@ namespace NotDefteri.Services
                 // rename; a history folder already under the new name is kept as it is. A folder
                 // rename changes none of these, nor the mirrored history.
                 RenameCompanionFolder(sourcePath, targetPath);
-                if (SafeDirectoryExists(GetHistoryDirectory(sourcePath)) && !SafeDirectoryExists(GetHistoryDirectory(targetPath)))
+                var oldHistoryDirectory = GetHistoryDirectory(sourcePath);
+                var newHistoryDirectory = GetHistoryDirectory(targetPath);
+                if (SafeDirectoryExists(oldHistoryDirectory) && !SafeDirectoryExists(newHistoryDirectory))
                 {
-                    Directory.Move(GetHistoryDirectory(sourcePath), GetHistoryDirectory(targetPath));
+                    Directory.Move(oldHistoryDirectory, newHistoryDirectory);
                 }
 
                 UpdateNoteTitle(targetPath, newName);
