@@ -446,7 +446,7 @@ namespace NotDefteri
             _session.FocusModeEnabled = false;
             // The session stores the actual font size, while the slider shows the display size;
             // default 12 is mapped to the actual value here and mapped back for the slider below.
-            _session.FontSize = MapEditorFontDisplaySizeToActual(12);
+            _session.FontSize = MapEditorFontDisplaySizeToActual(DefaultEditorFontSize);
             _session.EditorFontFamily = "Georgia";
             _session.LanguageCode = "tr";
             _session.ThemeCode = GoldThemeCode;

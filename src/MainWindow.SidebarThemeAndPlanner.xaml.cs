@@ -460,7 +460,7 @@ namespace NotDefteri
                 // GetFileAttributes returns INVALID_FILE_ATTRIBUTES (all bits set, read here as
                 // -1) when the path is missing or inaccessible, so that value means "not
                 // traversable".
-                if (attributes == (FileAttributes)(-1))
+                if (attributes == InvalidFileAttributes)
                 {
                     return false;
                 }
@@ -493,7 +493,7 @@ namespace NotDefteri
             var attributes = GetFileAttributes(directoryPath);
             // The -1 check must come first, because an all-bits-set value would also pass the
             // Directory bit test.
-            return attributes != (FileAttributes)(-1)
+            return attributes != InvalidFileAttributes
                    && (attributes & FileAttributes.Directory) == FileAttributes.Directory;
         }
 

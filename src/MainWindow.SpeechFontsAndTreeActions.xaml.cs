@@ -65,10 +65,10 @@ namespace NotDefteri
 
         private double NormalizeEditorFontSize(double value)
         {
-            // Editor display size is kept between 12 and MaximumEditorFontSize. The actual applied
-            // size is that value plus EditorFontVisualOffset, and the display-to-actual mappings
-            // are inverse within this range.
-            return Math.Max(12, Math.Min(MaximumEditorFontSize, value));
+            // Editor display size is kept between MinimumEditorFontSize and MaximumEditorFontSize.
+            // The actual applied size is that value plus EditorFontVisualOffset, and the
+            // display-to-actual mappings are inverse within this range.
+            return Math.Max(MinimumEditorFontSize, Math.Min(MaximumEditorFontSize, value));
         }
 
         private double MapEditorFontDisplaySizeToActual(double displaySize)
@@ -78,7 +78,7 @@ namespace NotDefteri
 
         private double NormalizeEditorFontActualSize(double actualSize)
         {
-            return Math.Max(MapEditorFontDisplaySizeToActual(12), Math.Min(MapEditorFontDisplaySizeToActual(MaximumEditorFontSize), actualSize));
+            return Math.Max(MapEditorFontDisplaySizeToActual(MinimumEditorFontSize), Math.Min(MapEditorFontDisplaySizeToActual(MaximumEditorFontSize), actualSize));
         }
 
         private double MapEditorFontActualSizeToDisplay(double actualSize)
@@ -88,28 +88,28 @@ namespace NotDefteri
 
         private double NormalizeWeeklyPlannerFontDisplaySize(double value)
         {
-            return Math.Max(12, Math.Min(WeeklyPlannerMaximumFontSize, value));
+            return Math.Max(WeeklyPlannerMinimumFontSize, Math.Min(WeeklyPlannerMaximumFontSize, value));
         }
 
         private double MapWeeklyPlannerFontDisplaySizeToActual(double displaySize)
         {
             // Planner display size maps to an actual size 7 points larger. Example: display 12
             // gives actual 19.
-            return NormalizeWeeklyPlannerFontDisplaySize(displaySize) + 7;
+            return NormalizeWeeklyPlannerFontDisplaySize(displaySize) + WeeklyPlannerFontVisualOffset;
         }
 
         private double NormalizeWeeklyPlannerFontActualSize(double actualSize)
         {
             // Actual size is clamped to the image of the display range, so converting back always
-            // yields a display size within 12..WeeklyPlannerMaximumFontSize.
+            // yields a display size within WeeklyPlannerMinimumFontSize..WeeklyPlannerMaximumFontSize.
             return Math.Max(
-                MapWeeklyPlannerFontDisplaySizeToActual(12),
+                MapWeeklyPlannerFontDisplaySizeToActual(WeeklyPlannerMinimumFontSize),
                 Math.Min(MapWeeklyPlannerFontDisplaySizeToActual(WeeklyPlannerMaximumFontSize), actualSize));
         }
 
         private double MapWeeklyPlannerFontActualSizeToDisplay(double actualSize)
         {
-            return NormalizeWeeklyPlannerFontDisplaySize(NormalizeWeeklyPlannerFontActualSize(actualSize) - 7);
+            return NormalizeWeeklyPlannerFontDisplaySize(NormalizeWeeklyPlannerFontActualSize(actualSize) - WeeklyPlannerFontVisualOffset);
         }
 
         private void ApplyEditorFontFamily(string fontName)
