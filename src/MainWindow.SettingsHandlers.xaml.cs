@@ -15,8 +15,6 @@ using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using NotDefteri.Models;
 using NotDefteri.Services;
-using WinFormsDialog = System.Windows.Forms.FolderBrowserDialog;
-using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 
 namespace NotDefteri
 {
@@ -284,7 +282,7 @@ namespace NotDefteri
         /// </summary>
         private void SettingsChangeVaultButton_Click(object sender, RoutedEventArgs e)
         {
-            using (var dialog = new WinFormsDialog())
+            using (var dialog = new Forms.FolderBrowserDialog())
             {
                 dialog.Description = L("Yeni kasa klasörünü seç", "Select a new vault folder", "Yeni kassa qovluğunu seç");
                 // When nothing is pending, the dialog starts in the active vault root.
@@ -293,7 +291,7 @@ namespace NotDefteri
                     : _configuredVaultRootPath;
                 dialog.ShowNewFolderButton = true;
 
-                if (dialog.ShowDialog() != WinFormsDialogResult.OK || string.IsNullOrWhiteSpace(dialog.SelectedPath))
+                if (dialog.ShowDialog() != Forms.DialogResult.OK || string.IsNullOrWhiteSpace(dialog.SelectedPath))
                 {
                     return;
                 }

@@ -17,7 +17,6 @@ using System.Security.Cryptography;
 using NotDefteri.Services;
 using NotDefteri.Models;
 using Point = System.Windows.Point;
-using RichTextFormattedText = System.Windows.Media.FormattedText;
 using Size = System.Windows.Size;
 
 namespace NotDefteri
