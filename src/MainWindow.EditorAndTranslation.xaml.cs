@@ -298,9 +298,9 @@ public partial class MainWindow : Window
 
         // Turning IsUndoEnabled off and back on empties the control's own undo buffer, which keeps
         // it from working next to the custom stacks.
-        var previousUndoLimit = EditorTextBox.IsUndoEnabled;
+        var wasUndoEnabled = EditorTextBox.IsUndoEnabled;
         EditorTextBox.IsUndoEnabled = false;
-        EditorTextBox.IsUndoEnabled = previousUndoLimit;
+        EditorTextBox.IsUndoEnabled = wasUndoEnabled;
         CommandManager.InvalidateRequerySuggested();
     }
 

@@ -172,7 +172,7 @@ namespace NotDefteri
             SaveSession();
         }
 
-        private void TryApplyWindowIcon()
+        private void ClearWindowIcon()
         {
             // The window icon is always cleared and never loaded from a file.
             Icon = null;

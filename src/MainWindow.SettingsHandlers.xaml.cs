@@ -261,13 +261,13 @@ namespace NotDefteri
             {
                 // The path is wrapped in quotes so explorer receives folder paths that contain
                 // spaces as a single argument.
-                var process = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = "explorer.exe",
                     Arguments = "\"" + _vaultService.RootPath + "\"",
                     UseShellExecute = true
                 };
-                System.Diagnostics.Process.Start(process);
+                System.Diagnostics.Process.Start(startInfo);
                 StatusTextBlock.Text = L("Kasa klasörü açıldı", "Vault folder opened", "Kassa qovluğu açıldı");
             }
             catch (Exception ex)
@@ -487,13 +487,13 @@ namespace NotDefteri
                 // relaunched; on .NET the ResourceAssembly's Location is its .dll, not the .exe.
                 var executablePath = Environment.ProcessPath ?? System.Windows.Application.ResourceAssembly.Location;
 
-                var process = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = executablePath,
                     UseShellExecute = true
                 };
 
-                System.Diagnostics.Process.Start(process);
+                System.Diagnostics.Process.Start(startInfo);
                 System.Windows.Application.Current.Shutdown();
             }
             catch (Exception ex)

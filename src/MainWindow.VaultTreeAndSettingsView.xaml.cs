@@ -193,7 +193,7 @@ namespace NotDefteri
             // distance in the same space.
             _dragStartPoint = e.GetPosition(null);
 
-            var clickedItem = ResolveDropTarget(e.OriginalSource);
+            var clickedItem = ResolveTreeItemFromSource(e.OriginalSource);
             // Falls back to the current selection when the press did not land on an item.
             _draggedItem = clickedItem ?? (VaultTreeView.SelectedItem as VaultItem);
 
@@ -229,7 +229,7 @@ namespace NotDefteri
         private void VaultTreeView_Drop(object sender, DragEventArgs e)
         {
             var source = e.Data.GetData(typeof(VaultItem)) as VaultItem;
-            var target = ResolveDropTarget(e.OriginalSource);
+            var target = ResolveTreeItemFromSource(e.OriginalSource);
 
             // Rejects drops from unknown data, drops of folders or headings, drops onto headings,
             // and drops of an item onto itself.
@@ -672,7 +672,7 @@ namespace NotDefteri
         /// <summary>
         /// The tree item under a mouse event's source, found by walking up to its TreeViewItem.
         /// </summary>
-        private VaultItem? ResolveDropTarget(object originalSource)
+        private VaultItem? ResolveTreeItemFromSource(object originalSource)
         {
             var element = originalSource as DependencyObject;
             while (element != null && element is not TreeViewItem)
