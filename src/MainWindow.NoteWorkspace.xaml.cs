@@ -278,11 +278,11 @@ namespace NotDefteri
 
         private void RefreshVault()
         {
-                // Trash mode shows trash entries in the sidebar in place of the vault tree. Note
-                // structure is attached only for the real tree.
-                _vaultItems = _workspaceViewMode == WorkspaceViewMode.Trash
-                    ? BuildTrashSidebarItems()
-                    : _vaultService.LoadTree();
+            // Trash mode shows trash entries in the sidebar in place of the vault tree. Note
+            // structure is attached only for the real tree.
+            _vaultItems = _workspaceViewMode == WorkspaceViewMode.Trash
+                ? BuildTrashSidebarItems()
+                : _vaultService.LoadTree();
 
             VaultTreeView.ItemsSource = _vaultItems;
             UpdateSidebarHeaderTitle();

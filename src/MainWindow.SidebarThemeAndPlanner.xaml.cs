@@ -103,7 +103,7 @@ namespace NotDefteri
 
         private void VaultItemContextMenu_Opened(object sender, RoutedEventArgs e)
         {
-            if (!(sender is ContextMenu menu))
+            if (sender is not ContextMenu menu)
             {
                 return;
             }
