@@ -361,7 +361,7 @@ namespace NotDefteri.Services
             var folder = string.IsNullOrWhiteSpace(parentFolder) ? RootPath : parentFolder;
             Directory.CreateDirectory(folder);
             var path = GetUniquePath(folder, safeName, ".md", File.Exists);
-            var content = template != null ? (template.Content ?? string.Empty) : string.Empty;
+            var content = template?.Content ?? string.Empty;
             if (template != null)
             {
                 content = ReplaceLeadingTitle(content, noteName);
@@ -622,12 +622,12 @@ namespace NotDefteri.Services
 
         public List<string> GetBacklinks(string notePath)
         {
-            var title = Path.GetFileNameWithoutExtension(notePath);
+            var noteName = Path.GetFileNameWithoutExtension(notePath);
             // Backlinks match the exact "[[name]]" form, ignoring case, on the file name and not
             // the note's heading title; every note is read in full each time.
             return EnumerateNotePaths()
                 .Where(path => !string.Equals(path, notePath, StringComparison.OrdinalIgnoreCase))
-                .Where(path => File.ReadAllText(path).IndexOf("[[" + title + "]]", StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(path => File.ReadAllText(path).IndexOf("[[" + noteName + "]]", StringComparison.OrdinalIgnoreCase) >= 0)
                 .OrderBy(path => path)
                 .ToList();
         }
@@ -861,12 +861,7 @@ namespace NotDefteri.Services
 
         private string GetChildNoteFolder(string notePath)
         {
-            var parent = Path.GetDirectoryName(notePath);
-            if (parent == null)
-            {
-                parent = RootPath;
-            }
-
+            var parent = Path.GetDirectoryName(notePath) ?? RootPath;
             var noteName = Path.GetFileNameWithoutExtension(notePath);
             return Path.Combine(parent, noteName);
         }
@@ -958,13 +953,13 @@ namespace NotDefteri.Services
 
         private void RestoreCompanionFolderFromTrash(string trashEntryDirectory, string notePath)
         {
-            var payloadRoot = Path.Combine(trashEntryDirectory, TrashCompanionDirectoryName);
-            if (!SafeDirectoryExists(payloadRoot))
+            var trashedCompanionRoot = Path.Combine(trashEntryDirectory, TrashCompanionDirectoryName);
+            if (!SafeDirectoryExists(trashedCompanionRoot))
             {
                 return;
             }
 
-            var sourceFolder = SafeGetDirectories(payloadRoot).FirstOrDefault();
+            var sourceFolder = SafeGetDirectories(trashedCompanionRoot).FirstOrDefault();
             if (string.IsNullOrWhiteSpace(sourceFolder))
             {
                 return;
@@ -975,13 +970,13 @@ namespace NotDefteri.Services
 
         private void RestoreHistoryFromTrash(string trashEntryDirectory, string notePath)
         {
-            var payloadRoot = Path.Combine(trashEntryDirectory, TrashHistoryDirectoryName);
-            if (!SafeDirectoryExists(payloadRoot))
+            var trashedHistoryRoot = Path.Combine(trashEntryDirectory, TrashHistoryDirectoryName);
+            if (!SafeDirectoryExists(trashedHistoryRoot))
             {
                 return;
             }
 
-            var sourceFolder = SafeGetDirectories(payloadRoot).FirstOrDefault();
+            var sourceFolder = SafeGetDirectories(trashedHistoryRoot).FirstOrDefault();
             if (string.IsNullOrWhiteSpace(sourceFolder))
             {
                 return;
@@ -992,13 +987,13 @@ namespace NotDefteri.Services
 
         private void RestoreDirectoryHistoryFromTrash(string trashEntryDirectory, string restoredDirectoryPath)
         {
-            var payloadRoot = Path.Combine(trashEntryDirectory, TrashHistoryDirectoryName);
-            if (!SafeDirectoryExists(payloadRoot))
+            var trashedHistoryRoot = Path.Combine(trashEntryDirectory, TrashHistoryDirectoryName);
+            if (!SafeDirectoryExists(trashedHistoryRoot))
             {
                 return;
             }
 
-            var sourceFolder = SafeGetDirectories(payloadRoot).FirstOrDefault();
+            var sourceFolder = SafeGetDirectories(trashedHistoryRoot).FirstOrDefault();
             if (string.IsNullOrWhiteSpace(sourceFolder))
             {
                 return;
