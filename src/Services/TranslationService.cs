@@ -31,7 +31,7 @@ namespace NotDefteri.Services
                 using (var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync()))
                 {
                     // Some failures come in a 200 answer, whose responseStatus (a number or a
-                    // string) is then not 200 and whose translatedText holds the error message.
+                    // string) is then not 200 and whose responseDetails holds the error message.
                     if (json.RootElement.GetProperty("responseStatus").ToString() != "200")
                     {
                         throw new HttpRequestException(json.RootElement.GetProperty("responseDetails").ToString());
