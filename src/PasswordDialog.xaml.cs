@@ -1,11 +1,9 @@
 namespace NotDefteri;
 
 using System;
-using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Threading;
 
 /// <summary>
